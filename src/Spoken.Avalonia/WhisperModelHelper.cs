@@ -35,7 +35,7 @@ public static class WhisperModelHelper
         Console.WriteLine($"This may take a few minutes...");
         onStatus?.Invoke($"Downloading {modelType} model...");
         
-        using var modelStream = await WhisperGgmlDownloader.GetGgmlModelAsync(modelType);
+        using var modelStream = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(modelType);
         
         Console.WriteLine($"Download complete, saving to disk...");
         using var fileStream = File.Create(modelPath);

@@ -237,7 +237,7 @@ public partial class HelpWindow : Window
         await OpenActivation();
     }
 
-    private async Task OpenActivation()
+    internal async Task<bool?> OpenActivation()
     {
         if (!LicenseService.Instance.IsLicensed())
         {
@@ -285,7 +285,9 @@ public partial class HelpWindow : Window
                     activateButton.IsVisible = false;
                 }
             }
+            return result;
         }
+        return true;
     }
 
     private void RestoreWindowPosition()

@@ -84,7 +84,7 @@ public partial class LicenseWindow : Window
             return;
         }
 
-        if (Services.LicenseService.Instance.Register(key))
+        if (LicenseService.Instance.Register(key))
         {
             Close(true); // Success
         }
@@ -124,11 +124,11 @@ public partial class LicenseWindow : Window
         if (_isFirstTime)
         {
             // Start the trial
-            Services.LicenseService.Instance.IsTrialActive(out _);
+            LicenseService.Instance.IsTrialActive(out _);
         }
 
         // Close and allow app to proceed with trial
-        if (Services.LicenseService.Instance.IsTrialActive(out _))
+        if (LicenseService.Instance.IsTrialActive(out _))
         {
             Close(true); // Trial is active, proceed
         }
