@@ -38,8 +38,11 @@ public static class WhisperModelHelper
         using var modelStream = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(modelType);
         
         Console.WriteLine($"Download complete, saving to disk...");
-        using var fileStream = File.Create(modelPath);
-        await modelStream.CopyToAsync(fileStream);
+        // Write beside the model first, so a cut-off copy never stands at modelPath
+        var partPath = modelPath + ".part";
+        using (var fileStream = File.Create(partPath))
+            await modelStream.CopyToAsync(fileStream);
+        File.Move(partPath, modelPath, true);
         
         Console.WriteLine($"✓ Model saved: {modelPath}");
         return modelPath;
