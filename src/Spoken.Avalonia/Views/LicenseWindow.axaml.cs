@@ -1,8 +1,11 @@
 using System;
 using System.Diagnostics;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
 
 namespace Spoken.Avalonia.Views;
 
@@ -50,13 +53,13 @@ public partial class LicenseWindow : Window
                 var expiredText = new TextBlock
                 {
                     Text = "Trial expired - Purchase a license to continue",
-                    Foreground = new global::Avalonia.Media.SolidColorBrush(global::Avalonia.Media.Color.Parse("#E53935")),
+                    Foreground = new SolidColorBrush(Color.Parse("#E53935")),
                     FontSize = 13,
-                    FontWeight = global::Avalonia.Media.FontWeight.SemiBold,
-                    HorizontalAlignment = global::Avalonia.Layout.HorizontalAlignment.Center,
-                    TextWrapping = global::Avalonia.Media.TextWrapping.Wrap,
-                    TextAlignment = global::Avalonia.Media.TextAlignment.Center,
-                    Margin = new global::Avalonia.Thickness(0, 10, 0, 0)
+                    FontWeight = FontWeight.SemiBold,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    TextWrapping = TextWrapping.Wrap,
+                    TextAlignment = TextAlignment.Center,
+                    Margin = new Thickness(0, 10, 0, 0)
                 };
 
                 trialButtonContainer.Children.Add(expiredText);
@@ -158,7 +161,7 @@ public partial class LicenseWindow : Window
                     top >= -100 && top < screenBounds.Height - 100)
                 {
                     WindowStartupLocation = WindowStartupLocation.Manual;
-                    Position = new global::Avalonia.PixelPoint((int)left, (int)top);
+                    Position = new PixelPoint((int)left, (int)top);
                 }
             }
         }
